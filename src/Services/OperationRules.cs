@@ -86,7 +86,7 @@ internal static class OperationRules
             return OperationDecision.Deny(OperationDecisionReasonCode.SafetyViolation, "存在安全违规，拒绝真机动作。");
         }
 
-        if (!state.MotionRuntimeReady && IsMachineAction(command))
+        if (!state.IsMotionInitialized && IsMachineAction(command))
         {
             return OperationDecision.Deny(OperationDecisionReasonCode.RuntimeNotReady, "运动控制未完成初始化，禁止生产动作。");
         }
