@@ -37,7 +37,7 @@ public class JobTests
         var blackboard = host.Resolve<IPlatformBlackboard>();
         long sequence = blackboard.Snapshot.GetRequired<MachineRuntimeState>().Sequence;
 
-        await host.StopAsync();
+        await host.Resolve<ISdmRuntimeParticipant>().StopAsync(CancellationToken.None);
         host.Machine.EquipmentState = EquipmentState.Running;
 
         Assert.Equal(sequence, blackboard.Snapshot.GetRequired<MachineRuntimeState>().Sequence);
