@@ -120,6 +120,8 @@ public class JobTests
         Assert.True(gate.CanExecute(OperationCommand.StopProduction, CommandSource.HostComputer).Allowed);
         gate.Lock("tester", "检修");
         Assert.Equal(Code.AuthorityLocked, gate.CanExecute(OperationCommand.StopProduction, CommandSource.HostComputer).ReasonCode);
+        Assert.True(gate.CanExecute(OperationCommand.UnlockControlAuthority).Allowed);
+        Assert.Throws<InvalidOperationException>(() => gate.RequestRemote("MES"));
         gate.Unlock("tester");
         gate.RequestLocal("operator");
 

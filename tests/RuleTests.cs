@@ -19,6 +19,7 @@ public class RuleTests
     [InlineData(OperationCommand.StopApplicationForSystemExit, CommandSource.System, "Locked", Code.Allowed)]
     [InlineData(OperationCommand.StartApplicationForSystemStartup, CommandSource.System, "safety", Code.SafetyViolation)]
     [InlineData(OperationCommand.StartProduction, CommandSource.Operator, "Locked", Code.AuthorityLocked)]
+    [InlineData(OperationCommand.UnlockControlAuthority, CommandSource.Operator, "Maintenance Locked", Code.Allowed)]
     [InlineData(OperationCommand.StartProduction, CommandSource.Operator, "safety", Code.SafetyViolation)]
     [InlineData(OperationCommand.ResetProduction, CommandSource.Operator, "safety", Code.Allowed)]
     [InlineData(OperationCommand.StartJog, CommandSource.Operator, "Maintenance nomotion", Code.RuntimeNotReady)]

@@ -144,11 +144,15 @@ public sealed class OperationGate : IOperationGate
 
     public CtrlAuthoritySnapshot RequestLocal(string owner, string? reason = null)
     {
+        if (Authority.Mode == OperationAuthority.Locked)
+            throw new InvalidOperationException("控制权已锁定，请先解锁再申请控制权。");
         return SetAuthority(OperationAuthority.Local, owner, reason);
     }
 
     public CtrlAuthoritySnapshot RequestRemote(string owner, string? reason = null)
     {
+        if (Authority.Mode == OperationAuthority.Locked)
+            throw new InvalidOperationException("控制权已锁定，请先解锁再申请控制权。");
         return SetAuthority(OperationAuthority.Remote, owner, reason);
     }
 

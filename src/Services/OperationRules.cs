@@ -78,7 +78,10 @@ internal static class OperationRules
 
         if (state.ControlAuthority.Mode == ControlMode.Locked)
         {
-            return OperationDecision.Deny(OperationDecisionReasonCode.AuthorityLocked, "当前控制权已锁定，拒绝普通控制动作。");
+            // 解锁是解除锁定的唯一入口，不能被锁定本身阻断。
+            return command == OperationCommand.UnlockControlAuthority
+                ? OperationDecision.Allow(OperationDecisionReasonCode.Allowed)
+                : OperationDecision.Deny(OperationDecisionReasonCode.AuthorityLocked, "当前控制权已锁定，拒绝普通控制动作。");
         }
 
         if (state.HasSafetyViolation && IsMachineAction(command) && command != OperationCommand.ResetProduction)

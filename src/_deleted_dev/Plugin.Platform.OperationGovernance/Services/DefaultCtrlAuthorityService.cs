@@ -28,12 +28,22 @@ public sealed class DefaultCtrlAuthorityService : ICtrlAuthorityService
     public Task<CtrlAuthoritySnapshot> RequestLocalAsync(string owner, string reason, CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
+        if (GetSnapshot().Mode == ControlMode.Locked)
+        {
+            throw new InvalidOperationException("控制权已锁定，请先解锁再申请控制权。");
+        }
+
         return SetSnapshotAsync(ControlMode.Local, owner, reason);
     }
 
     public Task<CtrlAuthoritySnapshot> RequestRemoteAsync(string owner, string reason, CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
+        if (GetSnapshot().Mode == ControlMode.Locked)
+        {
+            throw new InvalidOperationException("控制权已锁定，请先解锁再申请控制权。");
+        }
+
         return SetSnapshotAsync(ControlMode.Remote, owner, reason);
     }
 
