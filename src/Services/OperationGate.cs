@@ -144,16 +144,12 @@ public sealed class OperationGate : IOperationGate
 
     public CtrlAuthoritySnapshot RequestLocal(string owner, string? reason = null)
     {
-        if (Authority.Mode == OperationAuthority.Locked)
-            throw new InvalidOperationException("控制权已锁定，请先解锁再申请控制权。");
-        return SetAuthority(OperationAuthority.Local, owner, reason);
+        return SetAuthority(OperationAuthority.Local, owner, reason, overridesLock: false);
     }
 
     public CtrlAuthoritySnapshot RequestRemote(string owner, string? reason = null)
     {
-        if (Authority.Mode == OperationAuthority.Locked)
-            throw new InvalidOperationException("控制权已锁定，请先解锁再申请控制权。");
-        return SetAuthority(OperationAuthority.Remote, owner, reason);
+        return SetAuthority(OperationAuthority.Remote, owner, reason, overridesLock: false);
     }
 
     public CtrlAuthoritySnapshot Lock(string owner, string reason)
@@ -167,12 +163,14 @@ public sealed class OperationGate : IOperationGate
         return SetAuthority(OperationAuthority.Local, owner, reason);
     }
 
-    private CtrlAuthoritySnapshot SetAuthority(OperationAuthority mode, string owner, string? reason)
+    private CtrlAuthoritySnapshot SetAuthority(OperationAuthority mode, string owner, string? reason, bool overridesLock = true)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(owner);
         var snapshot = new CtrlAuthoritySnapshot(mode, owner, reason, DateTimeOffset.Now);
         lock (_stateLock)
         {
+            if (!overridesLock && _authority.Mode == OperationAuthority.Locked)
+                throw new InvalidOperationException("控制权已锁定，请先解锁再申请控制权。");
             _authority = snapshot;
         }
 

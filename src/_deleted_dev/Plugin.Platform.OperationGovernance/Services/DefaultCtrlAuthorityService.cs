@@ -28,23 +28,13 @@ public sealed class DefaultCtrlAuthorityService : ICtrlAuthorityService
     public Task<CtrlAuthoritySnapshot> RequestLocalAsync(string owner, string reason, CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        if (GetSnapshot().Mode == ControlMode.Locked)
-        {
-            throw new InvalidOperationException("控制权已锁定，请先解锁再申请控制权。");
-        }
-
-        return SetSnapshotAsync(ControlMode.Local, owner, reason);
+        return SetSnapshotAsync(ControlMode.Local, owner, reason, overridesLock: false);
     }
 
     public Task<CtrlAuthoritySnapshot> RequestRemoteAsync(string owner, string reason, CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        if (GetSnapshot().Mode == ControlMode.Locked)
-        {
-            throw new InvalidOperationException("控制权已锁定，请先解锁再申请控制权。");
-        }
-
-        return SetSnapshotAsync(ControlMode.Remote, owner, reason);
+        return SetSnapshotAsync(ControlMode.Remote, owner, reason, overridesLock: false);
     }
 
     public Task<CtrlAuthoritySnapshot> LockAsync(string owner, string reason, CancellationToken cancellationToken = default)
@@ -64,7 +54,7 @@ public sealed class DefaultCtrlAuthorityService : ICtrlAuthorityService
         return SetSnapshotAsync(ControlMode.Local, owner, reason);
     }
 
-    private Task<CtrlAuthoritySnapshot> SetSnapshotAsync(ControlMode mode, string owner, string reason)
+    private Task<CtrlAuthoritySnapshot> SetSnapshotAsync(ControlMode mode, string owner, string reason, bool overridesLock = true)
     {
         if (string.IsNullOrWhiteSpace(owner))
         {
@@ -74,6 +64,11 @@ public sealed class DefaultCtrlAuthorityService : ICtrlAuthorityService
         CtrlAuthoritySnapshot snapshot;
         lock (_gate)
         {
+            if (!overridesLock && _snapshot.Mode == ControlMode.Locked)
+            {
+                throw new InvalidOperationException("控制权已锁定，请先解锁再申请控制权。");
+            }
+
             _snapshot = new CtrlAuthoritySnapshot(mode, owner, reason, DateTimeOffset.Now);
             snapshot = _snapshot;
         }
