@@ -12,7 +12,6 @@ using SDM.Flow.Models;
 using SDM.Plugin.SDK;
 using SDM.Plugin.SDK.Registration;
 using SDM.UI.Foundation.Localization;
-using OperationAuthority = SDM.Equipment.Operation.ControlMode;
 
 namespace Plugin.Platform.OperationGovernance.Services;
 
@@ -144,32 +143,32 @@ public sealed class OperationGate : IOperationGate
 
     public CtrlAuthoritySnapshot RequestLocal(string owner, string? reason = null)
     {
-        return SetAuthority(OperationAuthority.Local, owner, reason, overridesLock: false);
+        return SetAuthority(ControlMode.Local, owner, reason, overridesLock: false);
     }
 
     public CtrlAuthoritySnapshot RequestRemote(string owner, string? reason = null)
     {
-        return SetAuthority(OperationAuthority.Remote, owner, reason, overridesLock: false);
+        return SetAuthority(ControlMode.Remote, owner, reason, overridesLock: false);
     }
 
     public CtrlAuthoritySnapshot Lock(string owner, string reason)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(reason);
-        return SetAuthority(OperationAuthority.Locked, owner, reason);
+        return SetAuthority(ControlMode.Locked, owner, reason);
     }
 
     public CtrlAuthoritySnapshot Unlock(string owner, string? reason = null)
     {
-        return SetAuthority(OperationAuthority.Local, owner, reason);
+        return SetAuthority(ControlMode.Local, owner, reason);
     }
 
-    private CtrlAuthoritySnapshot SetAuthority(OperationAuthority mode, string owner, string? reason, bool overridesLock = true)
+    private CtrlAuthoritySnapshot SetAuthority(ControlMode mode, string owner, string? reason, bool overridesLock = true)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(owner);
         var snapshot = new CtrlAuthoritySnapshot(mode, owner, reason, DateTimeOffset.Now);
         lock (_stateLock)
         {
-            if (!overridesLock && _authority.Mode == OperationAuthority.Locked)
+            if (!overridesLock && _authority.Mode == ControlMode.Locked)
                 throw new InvalidOperationException("控制权已锁定，请先解锁再申请控制权。");
             _authority = snapshot;
         }
