@@ -17,7 +17,7 @@ public sealed class OperationModeSettingsViewModel : SettingsEditorViewModelBase
     private readonly IOperationGate _operationGate;
     private readonly IEngineeringPasswordService _engineeringPasswordService;
     private readonly ISecurityService _securityService;
-    private readonly IEventAggregator _toastService;
+    private readonly IEventAggregator _events;
 
     private readonly SDM.UI.Foundation.Mvvm.RelayCommand _enterEngineeringCommand;
     private readonly SDM.UI.Foundation.Mvvm.RelayCommand _exitToProductionCommand;
@@ -32,12 +32,12 @@ public sealed class OperationModeSettingsViewModel : SettingsEditorViewModelBase
         IOperationGate operationGate,
         IEngineeringPasswordService engineeringPasswordService,
         ISecurityService securityService,
-        IEventAggregator toastService)
+        IEventAggregator events)
     {
         _operationGate = operationGate ?? throw new ArgumentNullException(nameof(operationGate));
         _engineeringPasswordService = engineeringPasswordService ?? throw new ArgumentNullException(nameof(engineeringPasswordService));
         _securityService = securityService;
-        _toastService = toastService;
+        _events = events;
 
         _enterEngineeringCommand = new SDM.UI.Foundation.Mvvm.RelayCommand(EnterEngineering, () => CurrentMode != OperationMode.Engineering);
         _exitToProductionCommand = new SDM.UI.Foundation.Mvvm.RelayCommand(() => SwitchMode(OperationMode.Production), () => CurrentMode == OperationMode.Engineering);
@@ -158,7 +158,7 @@ public sealed class OperationModeSettingsViewModel : SettingsEditorViewModelBase
     }
 
     private void ShowToast(string message, ToastLevel level)
-        => SDM.Core.Events.ToastNotificationPublisher.PublishToast(_toastService, message, level, 3000);
+        => SDM.Core.Events.ToastNotificationPublisher.PublishToast(_events, message, level, 3000);
 
     private static string FormatMode(OperationMode mode) => mode switch
     {
