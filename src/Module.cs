@@ -40,7 +40,7 @@ public class OperationGovernanceModule : IModule
         services.AddSingletonAlias<ISdmRuntimeParticipant, OperationGovernanceRuntimeParticipant>();
 
         services.AddSingleton<ViewModels.OperationModeSettingsViewModel>(ctx => new ViewModels.OperationModeSettingsViewModel(
-            ctx.GetRequiredService<SDM.Equipment.Operation.IOperationGate>(),
+            ctx.GetRequiredService<IOperationGate>(),
             ctx.GetRequiredService<IEngineeringPasswordService>(),
             ctx.GetRequiredService<ISecurityService>(),
             ctx.GetRequiredService<IEventAggregator>()));
@@ -54,7 +54,7 @@ public class OperationGovernanceModule : IModule
                 Icon = "Auto",
                 Order = 5,
                 SectionId = "System",
-                MinOperationMode = SDM.Equipment.Operation.OperationMode.Maintenance
+                MinOperationMode = OperationMode.Maintenance
             },
             ctx =>
             {

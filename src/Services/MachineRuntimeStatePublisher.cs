@@ -48,7 +48,7 @@ public sealed class MachineRuntimeStatePublisher : IDisposable
     {
         if (_subscriptions.Count > 0) return;
         _subscriptions.Add(_events.GetEvent<PubSubEvent<EqpStateChangedEvent>>().Subscribe(_ => ReportCurrentState()));
-        _subscriptions.Add(_events.GetEvent<PubSubEvent<SDM.Core.Events.AlarmChangedEvent>>().Subscribe(_ => ReportCurrentState()));
+        _subscriptions.Add(_events.GetEvent<PubSubEvent<AlarmChangedEvent>>().Subscribe(_ => ReportCurrentState()));
         _subscriptions.Add(_events.GetEvent<PubSubEvent<ControlAuthorityChangedEvent>>().Subscribe(_ => ReportCurrentState()));
         _subscriptions.Add(_events.GetEvent<PubSubEvent<OperationModeChangedEvent>>().Subscribe(_ => ReportCurrentState()));
         _subscriptions.Add(_events.GetEvent<PubSubEvent<HostLifecycleEvent>>().Subscribe(OnHostLifecycleChanged));

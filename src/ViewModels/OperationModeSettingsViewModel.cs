@@ -19,10 +19,10 @@ public sealed class OperationModeSettingsViewModel : SettingsEditorViewModelBase
     private readonly ISecurityService _securityService;
     private readonly IEventAggregator _events;
 
-    private readonly SDM.UI.Foundation.Mvvm.RelayCommand _enterEngineeringCommand;
-    private readonly SDM.UI.Foundation.Mvvm.RelayCommand _exitToProductionCommand;
-    private readonly SDM.UI.Foundation.Mvvm.RelayCommand _exitToMaintenanceCommand;
-    private readonly SDM.UI.Foundation.Mvvm.RelayCommand _changePasswordCommand;
+    private readonly RelayCommand _enterEngineeringCommand;
+    private readonly RelayCommand _exitToProductionCommand;
+    private readonly RelayCommand _exitToMaintenanceCommand;
+    private readonly RelayCommand _changePasswordCommand;
 
     private string _oldPassword = string.Empty;
     private string _newPassword = string.Empty;
@@ -39,10 +39,10 @@ public sealed class OperationModeSettingsViewModel : SettingsEditorViewModelBase
         _securityService = securityService;
         _events = events;
 
-        _enterEngineeringCommand = new SDM.UI.Foundation.Mvvm.RelayCommand(EnterEngineering, () => CurrentMode != OperationMode.Engineering);
-        _exitToProductionCommand = new SDM.UI.Foundation.Mvvm.RelayCommand(() => SwitchMode(OperationMode.Production), () => CurrentMode == OperationMode.Engineering);
-        _exitToMaintenanceCommand = new SDM.UI.Foundation.Mvvm.RelayCommand(() => SwitchMode(OperationMode.Maintenance), () => CurrentMode == OperationMode.Engineering);
-        _changePasswordCommand = new SDM.UI.Foundation.Mvvm.RelayCommand(ChangePassword, CanChangePassword);
+        _enterEngineeringCommand = new RelayCommand(EnterEngineering, () => CurrentMode != OperationMode.Engineering);
+        _exitToProductionCommand = new RelayCommand(() => SwitchMode(OperationMode.Production), () => CurrentMode == OperationMode.Engineering);
+        _exitToMaintenanceCommand = new RelayCommand(() => SwitchMode(OperationMode.Maintenance), () => CurrentMode == OperationMode.Engineering);
+        _changePasswordCommand = new RelayCommand(ChangePassword, CanChangePassword);
     }
 
     public OperationMode CurrentMode => _operationGate.CurrentMode;
@@ -158,7 +158,7 @@ public sealed class OperationModeSettingsViewModel : SettingsEditorViewModelBase
     }
 
     private void ShowToast(string message, ToastLevel level)
-        => SDM.Core.Events.ToastNotificationPublisher.PublishToast(_events, message, level, 3000);
+        => ToastNotificationPublisher.PublishToast(_events, message, level, 3000);
 
     private static string FormatMode(OperationMode mode) => mode switch
     {
